@@ -6,6 +6,8 @@ public static class LauncherSettings
 
     public const string BaseUrl = "https://game-portal.example/server/";
 
+    public static string LauncherPublicBaseUrl => BaseUrl;
+
     public static string ApiBaseUrl => BaseUrl.TrimEnd('/') + "/api";
 
     public static string LauncherConfigUrl => ApiBaseUrl + "/launcher-config.php";

@@ -14,6 +14,21 @@ public sealed class ClientManifest
     public List<ManifestFile> Files { get; set; } = new();
 }
 
+public sealed class ManifestFile
+{
+    [JsonPropertyName("path")]
+    public string Path { get; set; } = "";
+
+    [JsonPropertyName("url")]
+    public string Url { get; set; } = "";
+
+    [JsonPropertyName("sha256")]
+    public string Sha256 { get; set; } = "";
+
+    [JsonPropertyName("size")]
+    public long Size { get; set; }
+}
+
 public sealed record DownloadProgress(string FileName, long DownloadedBytes, long TotalBytes, double Percent);
 
 public sealed record EndpointTestResult(string Name, string Url, bool Success, string Message);

@@ -31,4 +31,46 @@ public sealed class LauncherConfig
     public string? LauncherBackgroundUrl { get; set; }
 }
 
+public sealed class LauncherVersionInfo
+{
+    [JsonPropertyName("version")]
+    public string Version { get; set; } = "";
+
+    [JsonPropertyName("file")]
+    public string File { get; set; } = "";
+
+    [JsonPropertyName("downloadUrl")]
+    public string? DownloadUrl { get; set; }
+
+    [JsonPropertyName("sha256")]
+    public string Sha256 { get; set; } = "";
+
+    [JsonPropertyName("size")]
+    public long Size { get; set; }
+}
+
+public sealed class LoginResponse
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = "";
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+
+    [JsonPropertyName("token")]
+    public string Token { get; set; } = "";
+}
+
+public sealed class TokenCheckResponse
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+
+    [JsonPropertyName("valid")]
+    public bool Valid { get; set; }
+}
+
 public sealed record ThemeAssetPaths(string? SplashBackground, string? LoginBackground, string? LauncherBackground);
