@@ -4,7 +4,7 @@ public static class LauncherSettings
 {
     public const string CurrentVersion = "1.0.68";
 
-    public const string BaseUrl = "https://game-portal.example/server/";
+    public static string BaseUrl => Environment.GetEnvironmentVariable("DRAVENOR_BASE_URL") ?? "https://game-portal.example/server/";
 
     public static string LauncherPublicBaseUrl => BaseUrl;
 

@@ -10,7 +10,7 @@ namespace DraveNor;
 public sealed class LauncherServices
 {
     private const int RequiredJavaMajorVersion = 21;
-    private const string JavaRuntimeDownloadUrl = "https://api.adoptium.net/v3/binary/latest/21/ga/windows/x64/jre/hotspot/normal/eclipse?project=jdk";
+    private static string JavaRuntimeDownloadUrl => Environment.GetEnvironmentVariable("DRAVENOR_JAVA_DOWNLOAD_URL") ?? "https://api.adoptium.net/v3/binary/latest/21/ga/windows/x64/jre/hotspot/normal/eclipse?project=jdk";
     private const string LegacyLauncherBaseUrl = "https://legacy-downloads.example/client";
     private const string CurrentLauncherBaseUrl = "https://downloads.example/client";
 

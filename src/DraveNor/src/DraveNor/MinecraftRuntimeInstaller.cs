@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 namespace DraveNor;
 
 public sealed class MinecraftRuntimeInstaller {
-  private const string MojangManifestUrl = "https://piston-meta.mojang.com/mc/game/version_manifest_v2.json";
+  private static string MojangManifestUrl => Environment.GetEnvironmentVariable("DRAVENOR_MOJANG_MANIFEST_URL") ?? "https://piston-meta.mojang.com/mc/game/version_manifest_v2.json";
   private const string FabricLoaderVersion = "0.16.14";
 
   private readonly HttpClient _http;
@@ -61,7 +61,7 @@ public sealed class MinecraftRuntimeInstaller {
   }
 
   private async Task<MinecraftVersionJson> EnsureFabricProfileAsync(string minecraftVersion, IProgress<DownloadProgress> progress, CancellationToken cancellationToken) {
-    var profileUrl = $"https://meta.fabricmc.net/v2/versions/loader/{minecraftVersion}/{FabricLoaderVersion}/profile/json";
+    var profileUrl = $"{Environment.GetEnvironmentVariable("DRAVENOR_FABRIC_META_URL") ?? "https://meta.fabricmc.net"}/v2/versions/loader/{minecraftVersion}/{FabricLoaderVersion}/profile/json";
     var profileDir = Path.Combine(_rootDir, "versions", $"fabric-loader-{FabricLoaderVersion}-{minecraftVersion}");
     Directory.CreateDirectory(profileDir);
     var profilePath = Path.Combine(profileDir, $"fabric-loader-{FabricLoaderVersion}-{minecraftVersion}.json");
@@ -136,7 +136,7 @@ public sealed class MinecraftRuntimeInstaller {
       if (hash.Length < 2) continue;
       var target = Path.Combine(_rootDir, "assets", "objects", hash[..2], hash);
       if (await FileMatchesSha1Async(target, hash, cancellationToken)) continue;
-      required.Add(new RuntimeDownload("Assets indiriliyor", $"https://resources.download.minecraft.net/{hash[..2]}/{hash}", target, hash, asset.Value.Size));
+      required.Add(new RuntimeDownload("Assets indiriliyor", $"{Environment.GetEnvironmentVariable("DRAVENOR_ASSETS_URL") ?? "https://resources.download.minecraft.net"}/{hash[..2]}/{hash}", target, hash, asset.Value.Size));
     }
     await DownloadRuntimeFilesAsync(required, "Assets indiriliyor", progress, cancellationToken);
   }
