@@ -158,6 +158,8 @@ public class LauncherServicesTests : LauncherTest
         Assert.Contains("net.fabricmc.loader.impl.launch.knot.KnotClient", args);
         Assert.Equal("oyuncu", args[Array.IndexOf(args, "--username") + 1]);
         Assert.Equal(config.ServerAddress, args[Array.IndexOf(args, "--quickPlayMultiplayer") + 1]);
+        Assert.DoesNotContain("--demo", args);
+        Assert.Equal("1280", args[Array.IndexOf(args, "--width") + 1]);
         Assert.Contains("-Drithiamc.launcherToken=" + token, args);
         Assert.Contains("lastServer:" + config.ServerAddress, File.ReadAllLines(Root("options.txt")));
         var log = File.ReadAllText(Path.Combine(LauncherLog.LogDir, "launcher.log"));

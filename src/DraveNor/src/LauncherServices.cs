@@ -819,6 +819,14 @@ public sealed class LauncherServices
                 osMatches = string.Equals(name.GetString(), "windows", StringComparison.OrdinalIgnoreCase);
             }
 
+            if (rule.TryGetProperty("features", out var features) && features.ValueKind == JsonValueKind.Object)
+            {
+                foreach (var feature in features.EnumerateObject())
+                {
+                    osMatches &= (feature.Value.ValueKind == JsonValueKind.True) == (feature.Name == "has_custom_resolution");
+                }
+            }
+
             if (osMatches)
             {
                 allowed = string.Equals(action, "allow", StringComparison.OrdinalIgnoreCase);
