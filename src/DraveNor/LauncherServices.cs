@@ -704,7 +704,7 @@ public sealed class LauncherServices
         return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["auth_player_name"] = username,
-            ["version_name"] = "fabric-loader-0.16.14-" + config.MinecraftVersion,
+            ["version_name"] = "fabric-loader-" + MinecraftRuntimeInstaller.FabricLoaderVersion + "-" + config.MinecraftVersion,
             ["game_directory"] = RootDir,
             ["assets_root"] = Path.Combine(RootDir, "assets"),
             ["assets_index_name"] = string.IsNullOrWhiteSpace(launchInfo.Vanilla.Assets) ? config.MinecraftVersion : launchInfo.Vanilla.Assets!,

@@ -13,7 +13,7 @@ namespace DraveNor;
 
 public sealed class MinecraftRuntimeInstaller {
   private static string MojangManifestUrl => Environment.GetEnvironmentVariable("DRAVENOR_MOJANG_MANIFEST_URL") ?? "https://piston-meta.mojang.com/mc/game/version_manifest_v2.json";
-  private const string FabricLoaderVersion = "0.16.14";
+  public const string FabricLoaderVersion = "0.16.14";
 
   private readonly HttpClient _http;
   private readonly JsonSerializerOptions _jsonOptions;
