@@ -707,7 +707,7 @@ public sealed class LauncherServices
             ["version_name"] = "fabric-loader-" + MinecraftRuntimeInstaller.FabricLoaderVersion + "-" + config.MinecraftVersion,
             ["game_directory"] = RootDir,
             ["assets_root"] = Path.Combine(RootDir, "assets"),
-            ["assets_index_name"] = string.IsNullOrWhiteSpace(launchInfo.Vanilla.Assets) ? config.MinecraftVersion : launchInfo.Vanilla.Assets!,
+            ["assets_index_name"] = string.IsNullOrWhiteSpace(launchInfo.Vanilla.Assets) ? config.MinecraftVersion : launchInfo.Vanilla.Assets,
             ["auth_uuid"] = uuid,
             ["auth_access_token"] = "0",
             ["clientid"] = "rithiamc",
