@@ -813,21 +813,21 @@ public sealed class LauncherServices
         foreach (var rule in rules.EnumerateArray())
         {
             var action = rule.TryGetProperty("action", out var actionEl) ? actionEl.GetString() : "";
-            var osMatches = true;
+            var ruleMatches = true;
             if (rule.TryGetProperty("os", out var os) && os.ValueKind == JsonValueKind.Object && os.TryGetProperty("name", out var name))
             {
-                osMatches = string.Equals(name.GetString(), "windows", StringComparison.OrdinalIgnoreCase);
+                ruleMatches = string.Equals(name.GetString(), "windows", StringComparison.OrdinalIgnoreCase);
             }
 
             if (rule.TryGetProperty("features", out var features) && features.ValueKind == JsonValueKind.Object)
             {
                 foreach (var feature in features.EnumerateObject())
                 {
-                    osMatches &= (feature.Value.ValueKind == JsonValueKind.True) == (feature.Name == "has_custom_resolution");
+                    ruleMatches &= (feature.Value.ValueKind == JsonValueKind.True) == (feature.Name == "has_custom_resolution");
                 }
             }
 
-            if (osMatches)
+            if (ruleMatches)
             {
                 allowed = string.Equals(action, "allow", StringComparison.OrdinalIgnoreCase);
             }
